@@ -142,8 +142,8 @@ namespace UndisturbedBossFights
             foreach (var ev in ___m_events)
             {
                 // Disabled events, events without a standalone interval, and the currently running
-                // event are left alone.
-                if (!ev.m_enabled || ev.m_standaloneInterval <= 0f || ev == ___m_activeEvent)
+                // event are left alone, as are all of them while raids are off (event rate zero).
+                if (!ev.m_enabled || ev.m_standaloneInterval <= 0f || ev == ___m_activeEvent || Game.m_eventRate <= 0f)
                     continue;
                 float interval = ev.m_standaloneInterval * Game.m_eventRate;
                 if (ev.m_time + dt2 > interval)
