@@ -25,8 +25,8 @@ public class Host
         m_eventIntervalMin = 46f,
         m_events =
         {
-            new RandomEvent { m_name = "army_eikthyr" },
-            new RandomEvent { m_name = "foresttrolls" },
+            new RandomEvent { m_name = "army_goblins" },
+            new RandomEvent { m_name = "wolves" },
             new RandomEvent { m_name = "skeletons", m_standaloneInterval = 3600f },
         },
     };

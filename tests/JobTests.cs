@@ -23,20 +23,20 @@ public class JobTests : WorldTest
     public void AnAlertedBossWithAPlayerNearIsAFightUntil20SecondsAfterItWasLastSeen()
     {
         Start();
-        Assert.Contains("Boss fight with Eikthyr at (50, 0, 0).", Run("player Ann 0 0 0", "boss Eikthyr 50 0 0 alerted", "wait 1.1"));
-        Assert.DoesNotContain("is over", Run("boss Eikthyr 50 0 0", "wait 19"));
-        Assert.Contains("Boss fight with Eikthyr is over.", Run("wait 2"));
+        Assert.Contains("Boss fight with Ogre at (50, 0, 0).", Run("player Ann 0 0 0", "boss Ogre 50 0 0 alerted", "wait 1.1"));
+        Assert.DoesNotContain("is over", Run("boss Ogre 50 0 0", "wait 19"));
+        Assert.Contains("Boss fight with Ogre is over.", Run("wait 2"));
     }
 
     [Fact]
     public void ARaidRollDueDuringAFightHappensRightAfterIt()
     {
         Start();
-        Run("player Ann 0 0 0", "wait 31", "boss Eikthyr 50 0 0 alerted", "wait 1.1", "devcommands", "ubf_raidsoon");
+        Run("player Ann 0 0 0", "wait 31", "boss Ogre 50 0 0 alerted", "wait 1.1", "devcommands", "ubf_raidsoon");
         string during = Run("wait 11");
         Assert.Contains("Holding it until the fight is over.", during);
         Assert.DoesNotContain("starts.", during);
-        string after = Run("boss Eikthyr 50 0 0", "wait 22");
+        string after = Run("boss Ogre 50 0 0", "wait 22");
         Assert.Matches(@"Boss fight over: the held raid roll happens now.\s+Raid \w+ starts.", after);
     }
 
@@ -44,9 +44,9 @@ public class JobTests : WorldTest
     public void ANaturalSpawnNearAFightIsBlockedAndAnEventSpawnPasses()
     {
         Start();
-        Run("player Ann 0 0 0", "boss Eikthyr 50 0 0 alerted", "wait 1.1");
-        Assert.Contains("Blocked a Greyling from spawning at (100, 0, 0) during the fight with Eikthyr.", Run("spawn Greyling 100 0 0"));
-        Assert.Contains("Spawned a Greyling at (100, 0, 0) for an event.", Run("spawn Greyling 100 0 0 event"));
+        Run("player Ann 0 0 0", "boss Ogre 50 0 0 alerted", "wait 1.1");
+        Assert.Contains("Blocked a Wolf from spawning at (100, 0, 0) during the fight with Ogre.", Run("spawn Wolf 100 0 0"));
+        Assert.Contains("Spawned a Wolf at (100, 0, 0) for an event.", Run("spawn Wolf 100 0 0 event"));
     }
 
     [Fact]
@@ -55,12 +55,12 @@ public class JobTests : WorldTest
         int port = FreePort();
         Start("server", port.ToString());
         using var client = new Child("connect", port.ToString());
-        client.Send("player Bob 0 0 0", "boss Eikthyr 5 0 0 alerted", "wait 1.5", "ubf_status");
+        client.Send("player Bob 0 0 0", "boss Ogre 5 0 0 alerted", "wait 1.5", "ubf_status");
         client.WaitFor("Raid timing is only known on the server.");
-        Assert.Contains("Bob is in a boss fight with Eikthyr.", Run("wait 0.5"));
-        Assert.Contains("Eikthyr at (5, 0, 0), 1 player(s) near (reported by Bob)", Run("ubf_status"));
+        Assert.Contains("Bob is in a boss fight with Ogre.", Run("wait 0.5"));
+        Assert.Contains("Ogre at (5, 0, 0), 1 player(s) near (reported by Bob)", Run("ubf_status"));
         client.Send("wait 0.5", "ubf_status");
-        client.WaitFor("Eikthyr at (5, 0, 0), 1 player(s) near (reported by the server)");
+        client.WaitFor("Ogre at (5, 0, 0), 1 player(s) near (reported by the server)");
         Assert.Contains("Bob's boss fight is over.", Run("wait 7"));
     }
 
@@ -90,8 +90,8 @@ public class JobTests : WorldTest
     public void StatusPrintsTheFightsAndTheRaidTiming()
     {
         Start();
-        string status = Run("player Ann 0 0 0", "boss Eikthyr 50 0 0 alerted", "wait 2", "ubf_status");
-        Assert.Contains("Boss fights:\n  Eikthyr at (50, 0, 0), 1 player(s) near, last seen fighting", status);
+        string status = Run("player Ann 0 0 0", "boss Ogre 50 0 0 alerted", "wait 2", "ubf_status");
+        Assert.Contains("Boss fights:\n  Ogre at (50, 0, 0), 1 player(s) near, last seen fighting", status);
         Assert.Contains("Next raid roll in 46.0 min.", status);
     }
 

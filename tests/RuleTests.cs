@@ -8,7 +8,7 @@ public class RaidRuleTests : WorldTest
     public void AHeldRollGoesAfterMaxRaidDelay()
     {
         Start();
-        Run("player Ann 0 0 0", "wait 31", "set 1 - General/MaxRaidDelayMinutes 1", "boss Eikthyr 50 0 0 alerted", "wait 1.1",
+        Run("player Ann 0 0 0", "wait 31", "set 1 - General/MaxRaidDelayMinutes 1", "boss Ogre 50 0 0 alerted", "wait 1.1",
             "devcommands", "ubf_raidsoon", "wait 11");
         Assert.DoesNotContain("starts.", Run("wait 55"));
         Assert.Matches(@"has waited 1 min for boss fights to end \(MaxRaidDelayMinutes\): it happens now.\s+Raid \w+ starts.", Run("wait 10"));
@@ -28,7 +28,7 @@ public class RaidRuleTests : WorldTest
     public void TurningDelayRaidsOffLetsAHeldRollGo()
     {
         Start();
-        Run("player Ann 0 0 0", "wait 31", "boss Eikthyr 50 0 0 alerted", "wait 1.1", "devcommands", "ubf_raidsoon", "wait 11");
+        Run("player Ann 0 0 0", "wait 31", "boss Ogre 50 0 0 alerted", "wait 1.1", "devcommands", "ubf_raidsoon", "wait 11");
         Assert.Matches(@"DelayRaids was turned off: the held raid roll happens now.\s+Raid \w+ starts.",
             Run("set 1 - General/DelayRaids false", "wait 0.1"));
     }
@@ -37,7 +37,7 @@ public class RaidRuleTests : WorldTest
     public void NothingIsHeldWhileRaidsAreOff()
     {
         Start();
-        Run("player Ann 0 0 0", "wait 31", "boss Eikthyr 50 0 0 alerted");
+        Run("player Ann 0 0 0", "wait 31", "boss Ogre 50 0 0 alerted");
         Game.m_eventRate = 0f;
         Assert.DoesNotContain("Holding", Run("wait 2"));
         Assert.False(RaidPatch.Holding);
@@ -60,9 +60,9 @@ public class FightRuleTests : WorldTest
     public void SpawnsPassOutsideTheRadiusOrWithBlockingOff()
     {
         Start();
-        Run("player Ann 0 0 0", "boss Eikthyr 50 0 0 alerted", "wait 1.1");
-        Assert.Contains("Spawned a Neck at (131, 0, 0).", Run("spawn Neck 131 0 0"));
-        Assert.Contains("Spawned a Neck at (100, 0, 0).", Run("set 1 - General/BlockSpawnsNearFight false", "spawn Neck 100 0 0"));
+        Run("player Ann 0 0 0", "boss Ogre 50 0 0 alerted", "wait 1.1");
+        Assert.Contains("Spawned a Boar at (131, 0, 0).", Run("spawn Boar 131 0 0"));
+        Assert.Contains("Spawned a Boar at (100, 0, 0).", Run("set 1 - General/BlockSpawnsNearFight false", "spawn Boar 100 0 0"));
     }
 }
 
