@@ -10,16 +10,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
 
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public BepInPlugin(string GUID, string Name, string Version) { this.Name = Name; }
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -40,12 +33,12 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public string SourceName { get; }
+        private readonly string sourceName;
 
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
+        public ManualLogSource(string sourceName) { this.sourceName = sourceName; }
 
-        public void LogInfo(object data) { Console.WriteLine("[Info   :" + SourceName + "] " + data); }
-        public void LogWarning(object data) { Console.WriteLine("[Warning:" + SourceName + "] " + data); }
+        public void LogInfo(object data) { Console.WriteLine("[Info   :" + sourceName + "] " + data); }
+        public void LogWarning(object data) { Console.WriteLine("[Warning:" + sourceName + "] " + data); }
     }
 }
 
@@ -145,15 +138,14 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public T MinValue { get; }
-        public T MaxValue { get; }
+        private readonly T minValue, maxValue;
 
-        public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
+        public AcceptableValueRange(T minValue, T maxValue) { this.minValue = minValue; this.maxValue = maxValue; }
 
         public override object Clamp(object value)
         {
-            if (MinValue.CompareTo(value) > 0) return MinValue;
-            if (MaxValue.CompareTo(value) < 0) return MaxValue;
+            if (minValue.CompareTo(value) > 0) return minValue;
+            if (maxValue.CompareTo(value) < 0) return maxValue;
             return value;
         }
     }
