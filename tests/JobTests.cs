@@ -67,9 +67,7 @@ public class JobTests : WorldTest
     [Fact]
     public void AClientTakesTheServersValuesClampedAndFallsBackOnLeaving()
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        Start("connect", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        var listener = StartClient();
         var server = new ZRpc(listener.AcceptSocket());
         string hello = null;
         server.Register<string>("UndisturbedBossFights_Hello", (rpc, version) => hello = version);

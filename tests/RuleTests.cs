@@ -123,9 +123,7 @@ public class CommandRuleTests : WorldTest
     [Fact]
     public void OnAClientBothCommandsRefuse()
     {
-        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        listener.Start();
-        Start("connect", ((System.Net.IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        var listener = StartClient();
         Assert.Contains("Raid timing is only known on the server.", Run("ubf_status"));
         Assert.Contains("Only works on the server (single player or the host).", Run("devcommands", "ubf_raidsoon"));
         listener.Stop();

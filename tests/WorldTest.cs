@@ -60,6 +60,15 @@ public abstract class WorldTest : IDisposable
         return port;
     }
 
+    /// <summary>Starts a client world joined to a server without the mod, which the test plays.</summary>
+    protected TcpListener StartClient()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Start("connect", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+        return listener;
+    }
+
     /// <summary>A peer without the mod, on a connection of its own.</summary>
     protected static ZRpc Connect(int port)
     {
