@@ -74,7 +74,7 @@ namespace UndisturbedBossFights
             // Layout: version string, count, then key and value strings in pairs. OnConfig reads
             // them back in the same order.
             var pkg = new ZPackage();
-            pkg.Write("1.0.4");
+            pkg.Write(Plugin.Version);
             pkg.Write(settings.Count);
             foreach (ISynced setting in settings)
             {
@@ -109,13 +109,13 @@ namespace UndisturbedBossFights
             }
             Plugin.Log.LogInfo("Using the server's UndisturbedBossFights settings.");
 
-            if (serverVersion != "1.0.4")
+            if (serverVersion != Plugin.Version)
             {
                 Warn("UndisturbedBossFights version mismatch: server has " + serverVersion
-                    + ", you have 1.0.4.");
+                    + ", you have " + Plugin.Version + ".");
             }
             // The hello is sent even on a version mismatch, so the server can warn too.
-            rpc.Invoke(HelloRpc, "1.0.4");
+            rpc.Invoke(HelloRpc, Plugin.Version);
         }
 
         private static void OnHello(ZRpc rpc, string clientVersion)
@@ -125,10 +125,10 @@ namespace UndisturbedBossFights
             if (peer == null || !peer.IsReady()) return;
             peersWithMod.Add(peer.m_uid);
 
-            if (clientVersion != "1.0.4")
+            if (clientVersion != Plugin.Version)
             {
                 Warn(peer.m_playerName + " has UndisturbedBossFights " + clientVersion
-                    + ", the server has 1.0.4.");
+                    + ", the server has " + Plugin.Version + ".");
             }
         }
 
