@@ -76,7 +76,7 @@ namespace UndisturbedBossFights
             // Every timestamp here (holdStart, releaseUntil, worldStart, firstPlayer) uses this
             // same Time.time clock, in seconds.
             float now = Time.time;
-            float dt2 = __0;
+            float dt = __0;
 
             string holdReason = HoldReason(now);
 
@@ -127,13 +127,13 @@ namespace UndisturbedBossFights
             if (Game.m_eventRate > 0f)
             {
                 // The interval is in minutes and is scaled by the event rate. Example: 46 min at
-                // rate 1 gives 2760 s. If the timer is 2759.99 and dt2 is 0.02, it would reach
-                // 2760.01, so it is set to 2760 − 0.02 − 0.01 = 2759.97. Adding dt2 then leaves it
+                // rate 1 gives 2760 s. If the timer is 2759.99 and dt is 0.02, it would reach
+                // 2760.01, so it is set to 2760 − 0.02 − 0.01 = 2759.97. Adding dt then leaves it
                 // at 2759.99, one margin short.
                 float wide = ___m_eventIntervalMin * 60f * Game.m_eventRate;
-                if (___m_eventTimer + dt2 > wide)
+                if (___m_eventTimer + dt > wide)
                 {
-                    ___m_eventTimer = wide - dt2 - Margin;
+                    ___m_eventTimer = wide - dt - Margin;
                     due = true;
                 }
             }
@@ -146,9 +146,9 @@ namespace UndisturbedBossFights
                 if (!ev.m_enabled || ev.m_standaloneInterval <= 0f || ev == ___m_activeEvent || Game.m_eventRate <= 0f)
                     continue;
                 float interval = ev.m_standaloneInterval * Game.m_eventRate;
-                if (ev.m_time + dt2 > interval)
+                if (ev.m_time + dt > interval)
                 {
-                    ev.m_time = interval - dt2 - Margin;
+                    ev.m_time = interval - dt - Margin;
                     due = true;
                 }
             }
